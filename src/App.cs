@@ -116,11 +116,11 @@ public partial class App : Application
         {
             // Queued at ApplicationIdle so the main window has finished showing before the
             // settings window opens over it.
-            await Dispatcher.InvokeAsync(() => window.OpenSettingsWindow(showMainWindow: false), DispatcherPriority.ApplicationIdle);
+            await Dispatcher.InvokeAsync(() => window.OpenSettingsWindow(modal: false), DispatcherPriority.ApplicationIdle);
         }
         else if (showAbout)
         {
-            await Dispatcher.InvokeAsync(() => window.OpenAboutWindow(showMainWindow: false), DispatcherPriority.ApplicationIdle);
+            await Dispatcher.InvokeAsync(() => window.OpenAboutWindow(modal: false), DispatcherPriority.ApplicationIdle);
         }
     }
 
@@ -180,13 +180,13 @@ public partial class App : Application
 
                     if (string.Equals(command, "show-settings", StringComparison.OrdinalIgnoreCase))
                     {
-                        window.OpenSettingsWindow(showMainWindow: false);
+                        window.OpenSettingsWindow(modal: false);
                         return;
                     }
 
                     if (string.Equals(command, "show-about", StringComparison.OrdinalIgnoreCase))
                     {
-                        window.OpenAboutWindow(showMainWindow: false);
+                        window.OpenAboutWindow(modal: false);
                         return;
                     }
 
@@ -232,11 +232,8 @@ public partial class App : Application
     {
         try
         {
-            // A non-blank DESKTOPBEAST_CONFIG_HOME overrides the per-user application data folder.
-            var configHome = Environment.GetEnvironmentVariable("DESKTOPBEAST_CONFIG_HOME");
-            var directory = !string.IsNullOrWhiteSpace(configHome)
-                ? configHome
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DesktopBeast EA Beta");
+            // The log sits beside settings.json, in the folder AppSettingsService reads.
+            var directory = AppSettingsService.GetConfigFolder();
             Directory.CreateDirectory(directory);
             File.AppendAllText(Path.Combine(directory, "activation-diagnostics.log"), $"{DateTimeOffset.Now:O} {message}{Environment.NewLine}");
         }

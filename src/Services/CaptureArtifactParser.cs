@@ -26,6 +26,9 @@ public sealed partial class CaptureArtifactParser
             var browserByEnvelope = string.Equals(captureType, "Browser", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(Get(envelope, "artifact_type"), "browser_capture", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(Get(envelope, "created_by_tool"), "BrowserBeast", StringComparison.OrdinalIgnoreCase);
+            // The record, its title and its IsBrowserCapture follow that judgement too, so a
+            // browser note in a desktop folder still reads as a browser capture.
+            captureType = browserByEnvelope ? "Browser" : captureType;
             // Id precedence is the header, then the envelope artifact_id, then the file name, so a
             // record always has a non-empty id.
             var captureId = Get(headers, "CaptureId");

@@ -116,14 +116,14 @@ public sealed class CaptureTargetSelector
         var diagnostics = new WindowDiagnostics(
             "DesktopFallback",
             IsVisible: true,
-            IsIconic: false,
-            Parent: IntPtr.Zero,
-            Owner: IntPtr.Zero,
-            DwmParent: IntPtr.Zero,
-            DwmOwner: IntPtr.Zero,
+            IsMinimized: false,
+            ParentHandle: IntPtr.Zero,
+            OwnerHandle: IntPtr.Zero,
+            RootHandle: IntPtr.Zero,
+            ShellWindowHandle: IntPtr.Zero,
             WindowRect: bounds,
-            ExtendedFrameBounds: bounds,
-            SelectedBoundsSource: "VirtualScreen",
+            DwmExtendedFrameBounds: bounds,
+            BoundsSource: "VirtualScreen",
             Note: note);
 
         return new WindowInfo(IntPtr.Zero, "Full desktop capture", "Desktop", null, bounds, diagnostics);

@@ -1,0 +1,10 @@
+namespace ObraRex.Spike001;
+
+public enum CaptureStatus
+{
+    Captured,
+    NoText,
+    Partial,
+    Failed,
+    Skipped
+}

@@ -1,0 +1,6 @@
+namespace ObraRex.Spike001.Services;
+
+public interface IWindowInfoService
+{
+    WindowInfo GetForegroundWindow();
+}
