@@ -29,15 +29,13 @@ public sealed class CaptureCoordinator
 
     /// <summary>
     /// Uses a fresh selector per call, so no last-good-window memory carries over between these
-    /// captures.
+    /// captures. The decision overload keeps the self-capture guard, as for the button and hotkey.
     /// </summary>
     public async Task<CaptureArtifact> CaptureActiveWindowAsync(string trigger, CancellationToken cancellationToken = default)
     {
-        var outputFolder = localStorageService.GetSpikeOutputFolder();
         var targetDecision = new CaptureTargetSelector().ResolveWithDiagnostics(windowInfoService.GetForegroundWindow());
-        var request = CreateRequest(trigger, targetDecision);
 
-        return await CaptureWindowAsync(request, outputFolder, targetDecision.SelectedWindow, cancellationToken);
+        return await CaptureWindowAsync(trigger, targetDecision, cancellationToken);
     }
 
     public async Task<CaptureArtifact> CaptureWindowAsync(string trigger, WindowInfo window, CancellationToken cancellationToken = default)
@@ -63,7 +61,8 @@ public sealed class CaptureCoordinator
     }
 
     /// <summary>
-    /// Every path writes a Markdown note, including failures, so each attempt leaves a record.
+    /// Every path writes a Markdown note, including failures, so each attempt leaves a record. A
+    /// caller's cancellation is no failure: it reaches the caller and writes no note.
     /// </summary>
     private async Task<CaptureArtifact> CaptureWindowAsync(
         CaptureRequest request,
@@ -98,7 +97,7 @@ public sealed class CaptureCoordinator
             markdownExportService.Write(artifact);
             return artifact;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             var failedOcr = new OcrResult(
                 ocrEngine.Name,

@@ -1,5 +1,5 @@
 using System.Drawing;
-using System.Windows;
+using System.Windows.Forms;
 
 namespace ObraRex.Spike001.Services;
 
@@ -107,12 +107,9 @@ public sealed class CaptureTargetSelector
     private static WindowInfo CreateDesktopFallback(string note)
     {
         // The virtual screen spans all monitors, and its left and top can be negative on
-        // multi-monitor setups.
-        var bounds = new Rectangle(
-            (int)SystemParameters.VirtualScreenLeft,
-            (int)SystemParameters.VirtualScreenTop,
-            (int)SystemParameters.VirtualScreenWidth,
-            (int)SystemParameters.VirtualScreenHeight);
+        // multi-monitor setups. It is in pixels, as BitBlt takes them; WPF's SystemParameters
+        // give device-independent units, too small above 100% display scaling.
+        var bounds = SystemInformation.VirtualScreen;
         var diagnostics = new WindowDiagnostics(
             "DesktopFallback",
             IsVisible: true,

@@ -31,9 +31,12 @@ public sealed class CaptureJobTests
         var window = TestWindows.OwnWindow(title);
         var decision = new CaptureTargetSelector().ResolveWithDiagnostics(window);
 
-        var artifact = await TestWindows.CreateCoordinator(outputFolder, window).CaptureWindowAsync("Hotkey", decision);
+        var coordinator = TestWindows.CreateCoordinator(outputFolder, window);
+        var artifact = await coordinator.CaptureWindowAsync("Hotkey", decision);
 
         Assert.Equal(expected, artifact.Status);
+        // --smoke resolves the foreground itself and must keep to the same guard.
+        Assert.Equal(expected, (await coordinator.CaptureActiveWindowAsync("Smoke Test")).Status);
         var markdown = File.ReadAllText(artifact.MarkdownPath);
         if (expected == CaptureStatus.Skipped)
         {
